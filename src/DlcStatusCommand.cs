@@ -64,7 +64,10 @@ public static class DlcStatusCommand
             AnsiConsole.MarkupLine("[dim]Press any key to continue...[/]");
             // Holds the panel on screen until a key is pressed; the true argument keeps the key
             // from being echoed.
-            Console.ReadKey(true);
+            if (!Console.IsInputRedirected)
+            {
+                Console.ReadKey(true);
+            }
 
             return 0;
         }
@@ -76,7 +79,10 @@ public static class DlcStatusCommand
             AnsiConsole.MarkupLine($"[red]Error:[/] {message}");
             AnsiConsole.WriteLine();
             AnsiConsole.MarkupLine("[dim]Press any key to continue...[/]");
-            Console.ReadKey(true);
+            if (!Console.IsInputRedirected)
+            {
+                Console.ReadKey(true);
+            }
             return 1;
         }
     }
@@ -142,7 +148,10 @@ public static class DlcStatusCommand
 
                     AnsiConsole.WriteLine();
                     AnsiConsole.MarkupLine("[dim]Press any key to continue...[/]");
-                    Console.ReadKey(true);
+                    if (!Console.IsInputRedirected)
+                    {
+                        Console.ReadKey(true);
+                    }
                     // Cancelled counts as a failure for the exit code, the same as Failed.
                     return result.Status == "Completed" ? 0 : 1;
                 }

@@ -253,7 +253,7 @@ public static class LoginCommand
 
             // Poll for authentication
             LoginResponse? loginResult = null;
-            // At most 12 polls with a 3 second delay after each pending reply, which is about 36
+            // At most 12 polls with a 5 second delay after each pending reply, which is about 60
             // seconds of waiting plus request time.
             int maxAttempts = 12;
             int attempt = 0;
@@ -284,7 +284,7 @@ public static class LoginCommand
                             return;
                         }
 
-                        await Task.Delay(3000); // Poll every 3 seconds
+                        await Task.Delay(5000); // Poll every 5 seconds
                     }
                 });
 

@@ -63,9 +63,9 @@ class Program
             description: "Password");
         loginCommand.AddOption(loginEmailOption);
         loginCommand.AddOption(loginPasswordOption);
-        loginCommand.SetHandler(async (email, password) =>
+        loginCommand.SetHandler((email, password) =>
         {
-            await LoginCommand.ExecuteAsync(email, password, null);
+            return LoginCommand.ExecuteAsync(email, password, null);
         }, loginEmailOption, loginPasswordOption);
 
         // List apps command
@@ -74,9 +74,9 @@ class Program
             aliases: ["--json", "-j"],
             description: "Output as JSON");
         listAppsCommand.AddOption(jsonOption);
-        listAppsCommand.SetHandler(async (json) =>
+        listAppsCommand.SetHandler((json) =>
         {
-            await ListAppsCommand.ExecuteAsync(json);
+            return ListAppsCommand.ExecuteAsync(json);
         }, jsonOption);
 
         // Can upload command
@@ -94,9 +94,9 @@ class Program
         canUploadCommand.AddOption(appIdOption);
         canUploadCommand.AddOption(fileOption);
         canUploadCommand.AddOption(sizeOption);
-        canUploadCommand.SetHandler(async (appId, file, size) =>
+        canUploadCommand.SetHandler((appId, file, size) =>
         {
-            await CanUploadCommand.ExecuteAsync(appId, file, size);
+            return CanUploadCommand.ExecuteAsync(appId, file, size);
         }, appIdOption, fileOption, sizeOption);
 
         // Upload command
@@ -136,7 +136,7 @@ class Program
         uploadCommand.AddOption(yesOption);
         // The lambda's parameters bind by position to the symbol list after it, not to the
         // AddOption order. Keep the lambda and that list in the same order.
-        uploadCommand.SetHandler(async (appId, file, notes, noStatus, baseline, removePaths, yes) =>
+        uploadCommand.SetHandler((appId, file, notes, noStatus, baseline, removePaths, yes) =>
         {
             // An empty array becomes null, so ExecuteAsync sees null, never an empty list, for
             // "nothing to remove".
@@ -145,7 +145,7 @@ class Program
                 : null;
             // The option is a negative flag and the call takes the positive, so the default false
             // means status is shown.
-            await UploadCommand.ExecuteAsync(appId, file, notes, !noStatus, baseline, removedPathsList, yes);
+            return UploadCommand.ExecuteAsync(appId, file, notes, !noStatus, baseline, removedPathsList, yes);
         }, uploadAppIdOption, uploadFileOption, notesOption, noStatusOption, baselineOption, removeOption, yesOption);
 
         // DLC Upload command
@@ -184,12 +184,12 @@ class Program
         dlcUploadCommand.AddOption(dlcRemoveOption);
         // Options were added with --yes before --baseline, but the trailing list puts yes last to
         // match the lambda. Only that list decides the binding.
-        dlcUploadCommand.SetHandler(async (dlcId, file, notes, noStatus, baseline, removePaths, yes) =>
+        dlcUploadCommand.SetHandler((dlcId, file, notes, noStatus, baseline, removePaths, yes) =>
         {
             var removedPathsList = removePaths is { Length: > 0 }
                 ? new List<string>(removePaths)
                 : null;
-            await DlcUploadCommand.ExecuteAsync(dlcId, file, notes, !noStatus, baseline, removedPathsList, yes);
+            return DlcUploadCommand.ExecuteAsync(dlcId, file, notes, !noStatus, baseline, removedPathsList, yes);
         }, dlcIdOption, dlcFileOption, dlcNotesOption, dlcNoStatusOption, dlcBaselineOption, dlcRemoveOption, dlcYesOption);
 
         // DLC Status command
@@ -208,9 +208,9 @@ class Program
         dlcStatusCommand.AddArgument(dlcBuildIdArgument);
         dlcStatusCommand.AddOption(dlcWatchOption);
         dlcStatusCommand.AddOption(dlcJsonOption);
-        dlcStatusCommand.SetHandler(async (dlcBuildId, watch, json) =>
+        dlcStatusCommand.SetHandler((dlcBuildId, watch, json) =>
         {
-            await DlcStatusCommand.ExecuteAsync(dlcBuildId, watch, json);
+            return DlcStatusCommand.ExecuteAsync(dlcBuildId, watch, json);
         }, dlcBuildIdArgument, dlcWatchOption, dlcJsonOption);
 
         // Status command
@@ -229,9 +229,9 @@ class Program
         statusCommand.AddArgument(buildIdArgument);
         statusCommand.AddOption(statusWatchOption);
         statusCommand.AddOption(statusJsonOption);
-        statusCommand.SetHandler(async (buildId, watch, json) =>
+        statusCommand.SetHandler((buildId, watch, json) =>
         {
-            await StatusCommand.ExecuteAsync(buildId, watch, json);
+            return StatusCommand.ExecuteAsync(buildId, watch, json);
         }, buildIdArgument, statusWatchOption, statusJsonOption);
 
         // Retry command
@@ -245,9 +245,9 @@ class Program
             description: "Watch status continuously after retry");
         retryCommand.AddArgument(retryBuildIdArgument);
         retryCommand.AddOption(retryWatchOption);
-        retryCommand.SetHandler(async (buildId, watch) =>
+        retryCommand.SetHandler((buildId, watch) =>
         {
-            await RetryCommand.ExecuteAsync(buildId, watch);
+            return RetryCommand.ExecuteAsync(buildId, watch);
         }, retryBuildIdArgument, retryWatchOption);
 
         // Remove Files command
@@ -286,9 +286,9 @@ class Program
         removeFilesCommand.AddOption(removeFilesNotesOption);
         removeFilesCommand.AddOption(removeFilesNoWatchOption);
         removeFilesCommand.AddOption(removeFilesYesOption);
-        removeFilesCommand.SetHandler(async (appId, buildId, paths, notes, noWatch, yes) =>
+        removeFilesCommand.SetHandler((appId, buildId, paths, notes, noWatch, yes) =>
         {
-            await RemoveFilesCommand.ExecuteAsync(appId, buildId, paths, notes, !noWatch, yes);
+            return RemoveFilesCommand.ExecuteAsync(appId, buildId, paths, notes, !noWatch, yes);
         }, removeFilesAppIdOption, removeFilesBuildIdOption, removeFilesPathsOption, removeFilesNotesOption, removeFilesNoWatchOption, removeFilesYesOption);
 
         // Environments command with subcommands
@@ -300,9 +300,9 @@ class Program
             { IsRequired = true };
         var environmentsListCommand = new Command("list", "List all environments for an app");
         environmentsListCommand.AddOption(environmentsListAppIdOption);
-        environmentsListCommand.SetHandler(async (appId) =>
+        environmentsListCommand.SetHandler((appId) =>
         {
-            await EnvironmentsCommand.ListAsync(appId);
+            return EnvironmentsCommand.ListAsync(appId);
         }, environmentsListAppIdOption);
         
         var environmentsCreateAppIdOption = new Option<long>(
@@ -316,9 +316,9 @@ class Program
         var environmentsCreateCommand = new Command("create", "Create a new environment");
         environmentsCreateCommand.AddOption(environmentsCreateAppIdOption);
         environmentsCreateCommand.AddOption(environmentsCreateNameOption);
-        environmentsCreateCommand.SetHandler(async (appId, name) =>
+        environmentsCreateCommand.SetHandler((appId, name) =>
         {
-            await EnvironmentsCommand.CreateAsync(appId, name);
+            return EnvironmentsCommand.CreateAsync(appId, name);
         }, environmentsCreateAppIdOption, environmentsCreateNameOption);
         
         var environmentsDeleteAppIdOption = new Option<long>(
@@ -332,9 +332,9 @@ class Program
         var environmentsDeleteCommand = new Command("delete", "Delete an environment");
         environmentsDeleteCommand.AddOption(environmentsDeleteAppIdOption);
         environmentsDeleteCommand.AddOption(environmentsDeleteNameOption);
-        environmentsDeleteCommand.SetHandler(async (appId, name) =>
+        environmentsDeleteCommand.SetHandler((appId, name) =>
         {
-            await EnvironmentsCommand.DeleteAsync(appId, name);
+            return EnvironmentsCommand.DeleteAsync(appId, name);
         }, environmentsDeleteAppIdOption, environmentsDeleteNameOption);
         
         var environmentsAssignBuildIdOption = new Option<long>(
@@ -348,9 +348,9 @@ class Program
         var environmentsAssignCommand = new Command("assign-build", "Assign a build to an environment");
         environmentsAssignCommand.AddOption(environmentsAssignBuildIdOption);
         environmentsAssignCommand.AddOption(environmentsAssignEnvIdOption);
-        environmentsAssignCommand.SetHandler(async (buildId, environmentId) =>
+        environmentsAssignCommand.SetHandler((buildId, environmentId) =>
         {
-            await EnvironmentsCommand.AssignBuildAsync(buildId, environmentId);
+            return EnvironmentsCommand.AssignBuildAsync(buildId, environmentId);
         }, environmentsAssignBuildIdOption, environmentsAssignEnvIdOption);
         
         environmentsCommand.AddCommand(environmentsListCommand);
@@ -548,7 +548,10 @@ class Program
                     AnsiConsole.WriteLine();
                     AnsiConsole.MarkupLine("[dim]Press any key to exit...[/]");
                     // Waits for a key so the message can be read before the process exits.
-                    Console.ReadKey(true);
+                    if (!Console.IsInputRedirected)
+                    {
+                        Console.ReadKey(true);
+                    }
                     
                     Services.LoggingService.LogWarning(
                         "CLI blocked due to outdated version. Current: {Current}, Minimum: {Minimum}", 

@@ -1,0 +1,2 @@
+namespace IxteRia.Tests;
+public class Smoke { [Xunit.Fact] public void Runs() { } }
