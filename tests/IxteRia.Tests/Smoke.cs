@@ -1,2 +1,0 @@
-namespace IxteRia.Tests;
-public class Smoke { [Xunit.Fact] public void Runs() { } }
