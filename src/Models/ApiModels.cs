@@ -133,9 +133,11 @@ public class EnvironmentResponse
     public string? AccessCode { get; set; }
 }
 
-public class BuildStatusResponse
+/// <summary>
+/// What the status of an app build and of a DLC build have in common.
+/// </summary>
+public abstract class BuildStatusBase
 {
-    public long AppBuildId { get; set; }
     public long AppId { get; set; }
     public string Status { get; set; } = string.Empty;
     public int StageProgress { get; set; }
@@ -146,29 +148,22 @@ public class BuildStatusResponse
     public long CompressedFileSize { get; set; }
     public DateTime CreatedAt { get; set; }
     public DateTime? UpdatedDate { get; set; }
-    public TimeSpan? UploadBuildZIPDuration { get; set; }
-    public TimeSpan? TotalDuration { get; set; }
     public string? BuildNotes { get; set; }
     public string? ErrorMessage { get; set; }
 }
 
-public class DlcBuildStatusResponse
+public class BuildStatusResponse : BuildStatusBase
+{
+    public long AppBuildId { get; set; }
+    public TimeSpan? UploadBuildZIPDuration { get; set; }
+    public TimeSpan? TotalDuration { get; set; }
+}
+
+public class DlcBuildStatusResponse : BuildStatusBase
 {
     public long DlcBuildId { get; set; }
     public long DlcId { get; set; }
-    public long AppId { get; set; }
-    public string Status { get; set; } = string.Empty;
-    public int StageProgress { get; set; }
-    public long StageProcessedBytes { get; set; }
-    public long StageTotalBytes { get; set; }
-    public string FileName { get; set; } = string.Empty;
-    public long FileSize { get; set; }
-    public long CompressedFileSize { get; set; }
-    public DateTime CreatedAt { get; set; }
-    public DateTime? UpdatedDate { get; set; }
     public string? TotalDuration { get; set; }
-    public string? BuildNotes { get; set; }
-    public string? ErrorMessage { get; set; }
 }
 
 public class StartUploadResponse

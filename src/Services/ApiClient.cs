@@ -61,16 +61,8 @@ public class ApiClient
 
     public Task<ApiResponse<StartUploadResponse>> StartUploadAsync(long appId, string fileName, long fileSize,
         string? buildNotes, long? uncompressedSize, int? fileCount, long? baselineBuildId, List<string>? removedPaths) =>
-        SendAsync<StartUploadResponse>(HttpMethod.Post, $"api/apps/{appId}/builds", new
-        {
-            FileName = fileName,
-            FileSize = fileSize,
-            BuildNotes = buildNotes,
-            UncompressedSize = uncompressedSize,
-            FileCount = fileCount,
-            BaselineBuildId = baselineBuildId,
-            RemovedPaths = removedPaths
-        });
+        SendAsync<StartUploadResponse>(HttpMethod.Post, $"api/apps/{appId}/builds",
+            UploadRequest(fileName, fileSize, buildNotes, uncompressedSize, fileCount, baselineBuildId, removedPaths));
 
     public Task<ApiResponse<BuildStatusResponse>> NotifyFileReadyAsync(long appBuildId, string key, string? uploadId,
         List<PartETag>? parts) =>
@@ -112,16 +104,8 @@ public class ApiClient
 
     public Task<ApiResponse<DlcStartUploadResponse>> StartDlcUploadAsync(long dlcId, string fileName, long fileSize,
         string? buildNotes, long? uncompressedSize, int? fileCount, long? baselineBuildId, List<string>? removedPaths) =>
-        SendAsync<DlcStartUploadResponse>(HttpMethod.Post, $"api/dlcs/{dlcId}/builds", new
-        {
-            FileName = fileName,
-            FileSize = fileSize,
-            BuildNotes = buildNotes,
-            UncompressedSize = uncompressedSize,
-            FileCount = fileCount,
-            BaselineBuildId = baselineBuildId,
-            RemovedPaths = removedPaths
-        });
+        SendAsync<DlcStartUploadResponse>(HttpMethod.Post, $"api/dlcs/{dlcId}/builds",
+            UploadRequest(fileName, fileSize, buildNotes, uncompressedSize, fileCount, baselineBuildId, removedPaths));
 
     public Task<ApiResponse<DlcBuildStatusResponse>> NotifyDlcFileReadyAsync(long dlcBuildId, string key,
         long? uncompressedSize, int? fileCount) =>
@@ -196,6 +180,19 @@ public class ApiClient
         multipartService.ClearPendingUpload(filePath);
         return state.CompletedParts.OrderBy(p => p.PartNumber).ToList();
     }
+
+    // The body of both start-upload requests.
+    private static object UploadRequest(string fileName, long fileSize, string? buildNotes, long? uncompressedSize,
+        int? fileCount, long? baselineBuildId, List<string>? removedPaths) => new
+    {
+        FileName = fileName,
+        FileSize = fileSize,
+        BuildNotes = buildNotes,
+        UncompressedSize = uncompressedSize,
+        FileCount = fileCount,
+        BaselineBuildId = baselineBuildId,
+        RemovedPaths = removedPaths
+    };
 
     private async Task<ApiResponse<T>> SendAsync<T>(HttpMethod method, string path, object? body = null)
     {

@@ -223,6 +223,18 @@ IResult? FileCountError(int? fileCount) => fileCount > user.Plan.MaxBuildFileCou
     ? Fail(400, $"The build has {fileCount} files; the {user.Plan.Name} plan allows {user.Plan.MaxBuildFileCount}.", "FILE_COUNT_LIMIT_EXCEEDED")
     : null;
 
+Build AddUploadBuild(long appId, long? dlcId, StartUploadRequest body) => state.AddBuild(new Build
+{
+    AppId = appId,
+    DlcId = dlcId,
+    FileName = body.FileName,
+    BuildNotes = body.BuildNotes,
+    CompressedFileSize = body.FileSize,
+    FileSize = body.UncompressedSize ?? 0,
+    BaselineBuildId = body.BaselineBuildId,
+    RemovedPaths = body.RemovedPaths ?? []
+});
+
 api.MapPost("/apps/{appId:long}/builds", (long appId, StartUploadRequest body, HttpRequest request) =>
 {
     lock (state.Gate)
@@ -236,16 +248,7 @@ api.MapPost("/apps/{appId:long}/builds", (long appId, StartUploadRequest body, H
             return error;
         }
 
-        var build = state.AddBuild(new Build
-        {
-            AppId = appId,
-            FileName = body.FileName,
-            BuildNotes = body.BuildNotes,
-            CompressedFileSize = body.FileSize,
-            FileSize = body.UncompressedSize ?? 0,
-            BaselineBuildId = body.BaselineBuildId,
-            RemovedPaths = body.RemovedPaths ?? []
-        });
+        var build = AddUploadBuild(appId, null, body);
 
         // One URL up to the part size, else one URL per part of that size.
         var partSize = config.GetValue("PartSizeBytes", 5L * 1024 * 1024);
@@ -295,17 +298,7 @@ api.MapPost("/dlcs/{dlcId:long}/builds", (long dlcId, StartUploadRequest body, H
             return error;
         }
 
-        var build = state.AddBuild(new Build
-        {
-            AppId = dlc.AppId,
-            DlcId = dlcId,
-            FileName = body.FileName,
-            BuildNotes = body.BuildNotes,
-            CompressedFileSize = body.FileSize,
-            FileSize = body.UncompressedSize ?? 0,
-            BaselineBuildId = body.BaselineBuildId,
-            RemovedPaths = body.RemovedPaths ?? []
-        });
+        var build = AddUploadBuild(dlc.AppId, dlcId, body);
         return Ok(new DlcStartUploadResponse { DlcBuildId = build.Id, Key = build.Key, UploadUrl = $"{StorageUrl(request)}/{build.Key}" });
     }
 });

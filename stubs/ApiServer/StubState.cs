@@ -269,43 +269,36 @@ public class StubState
         }
     }
 
-    public BuildStatusResponse ToStatus(Build b) => new()
+    public BuildStatusResponse ToStatus(Build b) => WithProgress(new BuildStatusResponse
     {
         AppBuildId = b.Id,
-        AppId = b.AppId,
-        Status = b.Status,
-        StageProgress = b.StageProgress,
-        StageProcessedBytes = b.StageProcessedBytes,
-        StageTotalBytes = b.StageTotalBytes,
-        FileName = b.FileName,
-        FileSize = b.FileSize,
-        CompressedFileSize = b.CompressedFileSize,
-        CreatedAt = b.CreatedAt,
-        UpdatedDate = b.UpdatedDate,
         UploadBuildZIPDuration = b.UploadDuration,
-        TotalDuration = b.TotalDuration,
-        BuildNotes = b.BuildNotes,
-        ErrorMessage = b.ErrorMessage
-    };
+        TotalDuration = b.TotalDuration
+    }, b);
 
-    public DlcBuildStatusResponse ToDlcStatus(Build b) => new()
+    public DlcBuildStatusResponse ToDlcStatus(Build b) => WithProgress(new DlcBuildStatusResponse
     {
         DlcBuildId = b.Id,
         DlcId = b.DlcId!.Value,
-        AppId = b.AppId,
-        Status = b.Status,
-        StageProgress = b.StageProgress,
-        StageProcessedBytes = b.StageProcessedBytes,
-        StageTotalBytes = b.StageTotalBytes,
-        FileName = b.FileName,
-        FileSize = b.FileSize,
-        CompressedFileSize = b.CompressedFileSize,
-        CreatedAt = b.CreatedAt,
-        UpdatedDate = b.UpdatedDate,
-        TotalDuration = b.TotalDuration?.ToString(@"hh\:mm\:ss"),
-        BuildNotes = b.BuildNotes,
-        ErrorMessage = b.ErrorMessage
-    };
+        TotalDuration = b.TotalDuration?.ToString(@"hh\:mm\:ss")
+    }, b);
+
+    private static T WithProgress<T>(T status, Build b) where T : BuildStatusBase
+    {
+        status.AppId = b.AppId;
+        status.Status = b.Status;
+        status.StageProgress = b.StageProgress;
+        status.StageProcessedBytes = b.StageProcessedBytes;
+        status.StageTotalBytes = b.StageTotalBytes;
+        status.FileName = b.FileName;
+        status.FileSize = b.FileSize;
+        status.CompressedFileSize = b.CompressedFileSize;
+        status.CreatedAt = b.CreatedAt;
+        status.UpdatedDate = b.UpdatedDate;
+        status.BuildNotes = b.BuildNotes;
+        status.ErrorMessage = b.ErrorMessage;
+        return status;
+    }
 
     public BuildSummary ToSummary(Build b) => new()
     {
