@@ -82,7 +82,18 @@ public sealed class StubServer : IDisposable
 
     public void Dispose()
     {
-        _process?.Kill(entireProcessTree: true);
-        _process?.WaitForExit();
+        if (_process == null)
+        {
+            return;
+        }
+
+        _process.Kill(entireProcessTree: true);
+        _process.WaitForExit();
+        // Killed, the stand-in cannot remove its upload folder, named after its process, itself.
+        var uploads = Path.Combine(Path.GetTempPath(), $"ixteria-stub-{_process.Id}");
+        if (Directory.Exists(uploads))
+        {
+            Directory.Delete(uploads, recursive: true);
+        }
     }
 }
