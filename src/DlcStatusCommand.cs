@@ -79,7 +79,7 @@ public static class DlcStatusCommand
             AnsiConsole.MarkupLine($"[red]Error:[/] {message}");
             AnsiConsole.WriteLine();
             AnsiConsole.MarkupLine("[dim]Press any key to continue...[/]");
-            if (!Console.IsInputRedirected)
+            if (!jsonOutput && !Console.IsInputRedirected)
             {
                 Console.ReadKey(true);
             }

@@ -63,7 +63,7 @@ public static class LoginCommand
                         .Secret());
             }
 
-            await AnsiConsole.Status()
+            return await AnsiConsole.Status()
                 .StartAsync("Logging in...", async ctx =>
                 {
                     var apiClient = new ApiClient(baseUrl);
@@ -73,7 +73,7 @@ public static class LoginCommand
                     {
                         var errors = string.Join(", ", response.ErrorMessages).EscapeMarkup();
                         AnsiConsole.MarkupLine($"[red]✗[/] Login failed: {errors}");
-                        return;
+                        return 1;
                     }
 
                     // Save configuration
@@ -99,9 +99,8 @@ public static class LoginCommand
                     AnsiConsole.MarkupLine($"[dim]Plan:[/] {planName_escaped}");
                     AnsiConsole.MarkupLine($"[dim]Environment:[/] {envName}");
                     AnsiConsole.MarkupLine($"[dim]Config saved to:[/] {configPath}");
+                    return 0;
                 });
-
-            return 0;
         }
         catch (Exception ex)
         {
@@ -148,7 +147,7 @@ public static class LoginCommand
             return 1;
         }
 
-        await AnsiConsole.Status()
+        return await AnsiConsole.Status()
             .StartAsync("Authenticating with API key...", async ctx =>
             {
                 var apiClient = new ApiClient(baseUrl);
@@ -158,7 +157,7 @@ public static class LoginCommand
                 {
                     var errors = string.Join(", ", response.ErrorMessages).EscapeMarkup();
                     AnsiConsole.MarkupLine($"[red]✗[/] Login failed: {errors}");
-                    return;
+                    return 1;
                 }
 
                 // Save configuration
@@ -181,9 +180,8 @@ public static class LoginCommand
                 AnsiConsole.MarkupLine($"[dim]User:[/] {email_escaped}");
                 AnsiConsole.MarkupLine($"[dim]Plan:[/] {planName_escaped}");
                 AnsiConsole.MarkupLine($"[dim]Config saved to:[/] {configPath}");
+                return 0;
             });
-
-        return 0;
     }
 
     /// <summary>

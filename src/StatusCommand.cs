@@ -73,7 +73,7 @@ public static class StatusCommand
             AnsiConsole.MarkupLine($"[red]Error:[/] {escapedMessage}");
             AnsiConsole.WriteLine();
             AnsiConsole.MarkupLine("[dim]Press any key to continue...[/]");
-            if (!Console.IsInputRedirected)
+            if (!jsonOutput && !Console.IsInputRedirected)
             {
                 Console.ReadKey(true);
             }

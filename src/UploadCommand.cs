@@ -86,7 +86,7 @@ public static class UploadCommand
                     var app = appsResponse.Result.Apps.FirstOrDefault(a => a.Id == appId);
                     if (app != null)
                     {
-                        appName = $"{app.Name} (#{appId})";
+                        appName = $"{app.Name.EscapeMarkup()} (#{appId})";
                     }
                 }
             }
@@ -95,7 +95,7 @@ public static class UploadCommand
             // Show pre-upload info
             var infoMessage =
                 $"[cyan]App:[/] {appName}\n" +
-                $"[cyan]File:[/] {fileName}\n" +
+                $"[cyan]File:[/] {fileName.EscapeMarkup()}\n" +
                 $"[cyan]Compressed Size:[/] {FileHelper.FormatFileSize(fileSize)}\n";
 
             if (uncompressedSize.HasValue)
@@ -108,7 +108,7 @@ public static class UploadCommand
                 infoMessage += $"[cyan]Files:[/] {fileCount.Value:N0}\n";
             }
 
-            infoMessage += $"[cyan]Notes:[/] {buildNotes ?? "[dim]None[/]"}";
+            infoMessage += $"[cyan]Notes:[/] {buildNotes?.EscapeMarkup() ?? "[dim]None[/]"}";
 
             if (baselineBuildId.HasValue)
             {
@@ -478,7 +478,7 @@ public static class UploadCommand
                 $"[green]🎉 Build uploaded successfully![/]\n\n" +
                 $"[cyan]Build ID:[/] #{startResponse.AppBuildId}\n" +
                 $"[cyan]Status:[/] Processing\n" +
-                $"[cyan]File:[/] {fileName}\n\n" +
+                $"[cyan]File:[/] {fileName.EscapeMarkup()}\n\n" +
                 $"[dim]The build is now being processed. This may take several minutes.[/]"))
             {
                 Border = BoxBorder.Double,
@@ -518,7 +518,7 @@ public static class UploadCommand
 
         // Falls back to a generic message when the server returned no error text.
         var fallbackError = errorMessages.Count > 0
-            ? string.Join(", ", errorMessages)
+            ? string.Join(", ", errorMessages).EscapeMarkup()
             : "No fue posible solicitar la URL de subida. Intenta nuevamente.";
 
         return $"Failed to request the upload URL: {fallbackError}";

@@ -26,6 +26,13 @@ class Program
             Services.LoggingService.LogInfo("CLI started with {ArgCount} arguments", args.Length);
             Services.SentryService.AddBreadcrumb($"CLI started with {args.Length} arguments", "startup");
             
+            // With --json, standard output carries the JSON alone; the banner and messages go to
+            // standard error.
+            if (args.Contains("--json") || args.Contains("-j"))
+            {
+                AnsiConsole.Console = AnsiConsole.Create(new AnsiConsoleSettings { Out = new AnsiConsoleOutput(Console.Error) });
+            }
+
             // Show banner
             ShowBanner();
             
@@ -418,7 +425,7 @@ class Program
             Console.WriteLine($"[Sentry] Exception captured with ID: {sentryId}");
             await Sentry.SentrySdk.FlushAsync(TimeSpan.FromSeconds(5));
             
-            AnsiConsole.MarkupLine($"[red]✗ Fatal error: {ex.Message}[/]");
+            AnsiConsole.MarkupLine($"[red]✗ Fatal error: {ex.Message.EscapeMarkup()}[/]");
             // Any exception escaping setup or command dispatch becomes exit code 1.
             return 1;
         }
@@ -831,7 +838,7 @@ class Program
             catch (Exception ex)
             {
                 Services.LoggingService.LogError(ex, "Error in interactive menu");
-                AnsiConsole.MarkupLine($"[red]Error:[/] {ex.Message}");
+                AnsiConsole.MarkupLine($"[red]Error:[/] {ex.Message.EscapeMarkup()}");
                 AnsiConsole.WriteLine();
                 AnsiConsole.MarkupLine("[dim]Press any key to continue...[/]");
                 Console.ReadKey(true);
@@ -877,7 +884,7 @@ class Program
             var appLookup = new Dictionary<string, long>();
             foreach (var app in apps.Apps)
             {
-                var display = $"[cyan]{app.Name}[/] [dim](ID: {app.Id})[/]";
+                var display = $"[cyan]{app.Name.EscapeMarkup()}[/] [dim](ID: {app.Id})[/]";
                 choices.Add(display);
                 appLookup[display] = app.Id;
             }
@@ -912,7 +919,7 @@ class Program
                 // The ID came from the list just shown, so First always finds it.
                 var appName = apps.Apps.First(a => a.Id == appId).Name;
                 AnsiConsole.WriteLine();
-                AnsiConsole.MarkupLine($"[green]✓[/] Selected app: [cyan]{appName}[/] [dim](ID: {appId})[/]");
+                AnsiConsole.MarkupLine($"[green]✓[/] Selected app: [cyan]{appName.EscapeMarkup()}[/] [dim](ID: {appId})[/]");
             }
         }
         else
@@ -934,7 +941,7 @@ class Program
         {
             var lastFileInfo = new FileInfo(lastUploadedFile);
             AnsiConsole.WriteLine();
-            AnsiConsole.MarkupLine($"[dim]ℹ Last uploaded file for App #{appId}:[/] [cyan]{lastUploadedFile}[/]");
+            AnsiConsole.MarkupLine($"[dim]ℹ Last uploaded file for App #{appId}:[/] [cyan]{lastUploadedFile.EscapeMarkup()}[/]");
             AnsiConsole.MarkupLine($"[dim]  Size:[/] {Utils.FileHelper.FormatFileSize(lastFileInfo.Length)} [dim]|[/] [dim]Modified:[/] {lastFileInfo.LastWriteTime:yyyy-MM-dd HH:mm:ss}");
             AnsiConsole.WriteLine();
         }
@@ -1198,7 +1205,7 @@ class Program
         
         foreach (var app in apps.Apps)
         {
-            var display = $"[cyan]{app.Name}[/] [dim](ID: {app.Id})[/]";
+            var display = $"[cyan]{app.Name.EscapeMarkup()}[/] [dim](ID: {app.Id})[/]";
             appChoices.Add(display);
             appLookup[display] = app.Id;
         }
@@ -1219,7 +1226,7 @@ class Program
         var appId = appLookup[appChoice];
         var appName = apps.Apps.First(a => a.Id == appId).Name;
         AnsiConsole.WriteLine();
-        AnsiConsole.MarkupLine($"[green]✓[/] Selected app: [cyan]{appName}[/] [dim](ID: {appId})[/]");
+        AnsiConsole.MarkupLine($"[green]✓[/] Selected app: [cyan]{appName.EscapeMarkup()}[/] [dim](ID: {appId})[/]");
 
         // Get DLCs for this app
         Models.ListDlcsResponse? dlcs = null;
@@ -1250,7 +1257,7 @@ class Program
         foreach (var dlc in dlcs.Dlcs)
         {
             var buildInfo = dlc.BuildCount > 0 ? $"[dim]{dlc.BuildCount} builds[/]" : "[dim]No builds[/]";
-            var display = $"[cyan]{dlc.Name}[/] [dim](ID: {dlc.Id})[/] - {buildInfo}";
+            var display = $"[cyan]{dlc.Name.EscapeMarkup()}[/] [dim](ID: {dlc.Id})[/] - {buildInfo}";
             dlcChoices.Add(display);
             dlcLookup[display] = dlc.Id;
         }
@@ -1271,7 +1278,7 @@ class Program
         var dlcId = dlcLookup[dlcChoice];
         var dlcName = dlcs.Dlcs.First(d => d.Id == dlcId).Name;
         AnsiConsole.WriteLine();
-        AnsiConsole.MarkupLine($"[green]✓[/] Selected DLC: [cyan]{dlcName}[/] [dim](ID: {dlcId})[/]");
+        AnsiConsole.MarkupLine($"[green]✓[/] Selected DLC: [cyan]{dlcName.EscapeMarkup()}[/] [dim](ID: {dlcId})[/]");
 
         // Get file path
         AnsiConsole.WriteLine();
@@ -1338,7 +1345,7 @@ class Program
                 ? $"[yellow]Not started[/] [dim]({upload.TotalParts} parts pending, {timeAgo})[/]"
                 : $"[green]{progress:F1}%[/] complete [dim]({upload.CompletedParts.Count}/{upload.TotalParts} parts, {timeAgo})[/]";
             
-            var display = $"[cyan]{fileName}[/] - {statusText}";
+            var display = $"[cyan]{fileName.EscapeMarkup()}[/] - {statusText}";
             
             choices.Add(display);
             uploadLookup[display] = upload;
@@ -1367,7 +1374,7 @@ class Program
             : $"{pendingUpload.CompletedParts.Count}/{pendingUpload.TotalParts} parts ([green]{(double)pendingUpload.CompletedParts.Count / pendingUpload.TotalParts * 100:F1}%[/])";
             
         var panel = new Panel(
-            $"[cyan]File:[/] {pendingUpload.FilePath}\n" +
+            $"[cyan]File:[/] {pendingUpload.FilePath.EscapeMarkup()}\n" +
             $"[cyan]Size:[/] {Utils.FileHelper.FormatFileSize(pendingUpload.FileSize)}\n" +
             $"[cyan]Progress:[/] {details}\n" +
             $"[cyan]Last updated:[/] {pendingUpload.LastUpdated:yyyy-MM-dd HH:mm:ss}\n" +
@@ -1393,7 +1400,7 @@ class Program
                 // Verify file exists
                 if (!File.Exists(pendingUpload.FilePath))
                 {
-                    AnsiConsole.MarkupLine($"[red]✗ File not found:[/] {pendingUpload.FilePath}");
+                    AnsiConsole.MarkupLine($"[red]✗ File not found:[/] {pendingUpload.FilePath.EscapeMarkup()}");
                     AnsiConsole.MarkupLine("[yellow]Cleaning up invalid state...[/]");
                     multipartUpload.ClearPendingUpload(pendingUpload.FilePath);
                     break;
@@ -1541,14 +1548,14 @@ class Program
                 _ => build.Status
             };
             
-            var display = $"[dim]#{build.AppBuildId}[/] [{statusColor}]{statusIcon} {statusText}[/] - [cyan]{build.AppName}[/] - {build.FileName}{teamLabel} [dim]({sizeStr}) - {dateStr}[/]";
+            var display = $"[dim]#{build.AppBuildId}[/] [{statusColor}]{statusIcon} {statusText}[/] - [cyan]{build.AppName.EscapeMarkup()}[/] - {build.FileName.EscapeMarkup()}{teamLabel} [dim]({sizeStr}) - {dateStr}[/]";
             
             if (!string.IsNullOrEmpty(build.BuildNotes))
             {
                 var truncatedNotes = build.BuildNotes.Length > 60 ? build.BuildNotes.Substring(0, 60) + "..." : build.BuildNotes;
                 // The notes go on a second line of the same choice, and the lookup key includes
                 // them.
-                display += $"\n    [blue]📝[/] [dim]{truncatedNotes}[/]";
+                display += $"\n    [blue]📝[/] [dim]{truncatedNotes.EscapeMarkup()}[/]";
             }
             
             choices.Add(display);
@@ -1760,7 +1767,7 @@ class Program
 
         foreach (var app in apps.Apps)
         {
-            var display = $"[cyan]{app.Name}[/] [dim](ID: {app.Id})[/]";
+            var display = $"[cyan]{app.Name.EscapeMarkup()}[/] [dim](ID: {app.Id})[/]";
             appChoices.Add(display);
             appLookup[display] = app.Id;
         }
@@ -1791,7 +1798,7 @@ class Program
         {
             appId = appLookup[appChoice];
             var appName = apps.Apps.First(a => a.Id == appId).Name;
-            AnsiConsole.MarkupLine($"[green]✓[/] Selected app: [cyan]{appName}[/] [dim](ID: {appId})[/]");
+            AnsiConsole.MarkupLine($"[green]✓[/] Selected app: [cyan]{appName.EscapeMarkup()}[/] [dim](ID: {appId})[/]");
         }
 
         // Step 2: Select build
@@ -1952,7 +1959,7 @@ class Program
         var appLookup = new Dictionary<string, long>();
         foreach (var app in apps.Apps)
         {
-            var display = $"[cyan]{app.Name}[/] [dim](ID: {app.Id})[/]";
+            var display = $"[cyan]{app.Name.EscapeMarkup()}[/] [dim](ID: {app.Id})[/]";
             appChoices.Add(display);
             appLookup[display] = app.Id;
         }
@@ -1980,7 +1987,7 @@ class Program
         {
             appId = appLookup[appChoice];
             var appName = apps.Apps.First(a => a.Id == appId).Name;
-            AnsiConsole.MarkupLine($"[green]✓[/] Selected app: [cyan]{appName}[/] [dim](ID: {appId})[/]");
+            AnsiConsole.MarkupLine($"[green]✓[/] Selected app: [cyan]{appName.EscapeMarkup()}[/] [dim](ID: {appId})[/]");
         }
 
         AnsiConsole.WriteLine();

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO.Compression;
 using System.Reflection;
 using System.Runtime.InteropServices;
@@ -74,6 +75,26 @@ public abstract class CliTestBase : IDisposable
         (Task<int>)typeof(LoginCommand).Assembly.GetType("IxteRia.Program")!
             .GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static)!
             .Invoke(null, [args])!;
+
+    /// <summary>
+    /// Runs the CLI as its own process, as a script would, and returns its exit code and standard
+    /// output.
+    /// </summary>
+    protected static async Task<(int ExitCode, string Output)> RunProcessAsync(params string[] args)
+    {
+        var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true };
+        info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "IxteRia.dll"));
+        foreach (var argument in args)
+        {
+            info.ArgumentList.Add(argument);
+        }
+        using var cli = Process.Start(info)!;
+        var errors = cli.StandardError.ReadToEndAsync();
+        var output = await cli.StandardOutput.ReadToEndAsync();
+        await errors;
+        await cli.WaitForExitAsync();
+        return (cli.ExitCode, output);
+    }
 
     protected static ApiClient Client()
     {

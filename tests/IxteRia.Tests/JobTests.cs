@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Text.Json;
 using IxteRia.Commands;
 using IxteRia.Models;
@@ -47,6 +46,11 @@ public class JobTests(StubServer server) : CliTestBase(server)
         Assert.Contains("Pixel Team", Terminal.Output);
         Assert.Equal(0, exitCode);
         Assert.Equal([101L, 102L], JsonSerializer.Deserialize<ListAppsResponse>(json)!.Apps.Select(a => a.Id));
+
+        // Started by a script, standard output holds the JSON alone.
+        var (cliExitCode, cliJson) = await RunProcessAsync("list-apps", "--json");
+        Assert.Equal(0, cliExitCode);
+        Assert.Equal([101L, 102L], JsonSerializer.Deserialize<ListAppsResponse>(cliJson)!.Apps.Select(a => a.Id));
     }
 
     [Fact]
@@ -64,10 +68,12 @@ public class JobTests(StubServer server) : CliTestBase(server)
     public async Task Upload_MultipartBuild_IsProcessedAndWatchedToCompleted()
     {
         await LoginAsync();
-        var zip = Zip("game.zip", ("Game.exe", 100_000), ("Data/level1.pak", 150_000));
+        var zip = Zip("game[v2].zip", ("Game.exe", 100_000), ("Data/level1.pak", 150_000));
 
-        Assert.Equal(0, await UploadCommand.ExecuteAsync(101, zip, "first build", autoStatus: true, yes: true).WaitAsync(WatchTimeout));
+        Assert.Equal(0, await UploadCommand.ExecuteAsync(101, zip, "Fix [crash] on start", autoStatus: true, yes: true).WaitAsync(WatchTimeout));
 
+        Assert.Contains("File: game[v2].zip", Terminal.Output);
+        Assert.Contains("Notes: Fix [crash] on start", Terminal.Output);
         Assert.Contains("Uploading using multipart (3 parts", Terminal.Output);
         Assert.Contains("Build completed successfully!", Terminal.Output);
         Assert.Equal(["Data/level1.pak", "Game.exe"], await BuildFilesAsync(LastNumber(@"\(Build ID: #(\d+)\)")));
@@ -208,14 +214,9 @@ public class JobTests(StubServer server) : CliTestBase(server)
         try
         {
             // Run as its own process: the CLI ends the process when it stops.
-            var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardInput = true };
-            info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "IxteRia.dll"));
-            info.ArgumentList.Add("version");
-            using var cli = Process.Start(info)!;
-            var output = await cli.StandardOutput.ReadToEndAsync();
-            await cli.WaitForExitAsync();
+            var (exitCode, output) = await RunProcessAsync("version");
 
-            Assert.Equal(1, cli.ExitCode);
+            Assert.Equal(1, exitCode);
             Assert.Contains("CLI Version Outdated", output);
             Assert.DoesNotContain("Version Info", output);
         }
@@ -251,6 +252,43 @@ public class JobTests(StubServer server) : CliTestBase(server)
         {
             Assert.Contains(text, Terminal.Output);
         }
+    }
+
+    [Fact]
+    public async Task Menu_ShowsAPendingUploadAnActiveBuildAndTheLastFileWithSquareBracketsInTheirNames()
+    {
+        await LoginAsync();
+        var zip = Zip("resume[beta].zip", ("Data/big.pak", 300_000));
+        var client = Client();
+        var start = (await client.StartUploadAsync(101, "resume[beta].zip", new FileInfo(zip).Length, "Hotfix [beta]", null, null, null, null)).Result!;
+        await Assert.ThrowsAnyAsync<Exception>(() => client.UploadMultipartAsync(
+            zip, start.PartUrls!, 101, start.AppBuildId, start.UploadId!, start.Key!, new StopAtPercentage(50)));
+        ConfigService.SaveLastUploadedFile(101, zip);
+
+        // Each run ends at the first prompt left without input; what it showed before counts.
+        // Resume Pending Upload, then the upload itself.
+        Terminal.Input.PushKey(ConsoleKey.Enter);
+        Terminal.Input.PushKey(ConsoleKey.Enter);
+        await RunMainAsync();
+        Assert.Contains("resume[beta].zip - ", Terminal.Output);
+        Assert.Contains($"File: {zip}", Terminal.Output);
+
+        // Check Build Status.
+        Terminal.Input.PushKey(ConsoleKey.DownArrow);
+        Terminal.Input.PushKey(ConsoleKey.DownArrow);
+        Terminal.Input.PushKey(ConsoleKey.DownArrow);
+        Terminal.Input.PushKey(ConsoleKey.Enter);
+        await RunMainAsync();
+        Assert.Contains("Space Racer - resume[beta].zip", Terminal.Output);
+        Assert.Contains("Hotfix [beta]", Terminal.Output);
+
+        // Upload Build, then Space Racer.
+        Terminal.Input.PushKey(ConsoleKey.DownArrow);
+        Terminal.Input.PushKey(ConsoleKey.Enter);
+        Terminal.Input.PushKey(ConsoleKey.DownArrow);
+        Terminal.Input.PushKey(ConsoleKey.Enter);
+        await RunMainAsync();
+        Assert.Contains($"Last uploaded file for App #101: {zip}", Terminal.Output);
     }
 
     /// <summary>

@@ -30,19 +30,26 @@ public class RuleTests(StubServer server) : CliTestBase(server)
         Terminal.Input.PushKey(ConsoleKey.DownArrow);
         Terminal.Input.PushKey(ConsoleKey.Enter);
 
-        await LoginCommand.ExecuteAsync(Email, "wrong-password");
+        Assert.Equal(1, await LoginCommand.ExecuteAsync(Email, "wrong-password"));
 
         Assert.Contains("Login failed: Invalid email or password", Terminal.Output);
         Assert.False(ConfigService.IsAuthenticated());
     }
 
     [Fact]
-    public async Task Login_WithAnApiKey_NeedsTheGlcPrefix()
+    public async Task Login_WithAnApiKey_NeedsTheGlcPrefixAndAKnownKey()
     {
         Terminal.Input.PushKey(ConsoleKey.DownArrow);
         Terminal.Input.PushKey(ConsoleKey.Enter);
         Terminal.Input.PushTextWithEnter("devkey123");
         Assert.Equal(1, await LoginCommand.ExecuteAsync());
+        Assert.False(ConfigService.IsAuthenticated());
+
+        Terminal.Input.PushKey(ConsoleKey.DownArrow);
+        Terminal.Input.PushKey(ConsoleKey.Enter);
+        Terminal.Input.PushTextWithEnter("glc_wrongkey");
+        Assert.Equal(1, await LoginCommand.ExecuteAsync());
+        Assert.Contains("Login failed: Invalid API key", Terminal.Output);
         Assert.False(ConfigService.IsAuthenticated());
 
         Terminal.Input.PushKey(ConsoleKey.DownArrow);
