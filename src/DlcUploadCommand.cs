@@ -161,6 +161,9 @@ public static class DlcUploadCommand
             double currentSpeed = 0;
             long currentBytes = 0;
             DateTime lastUpdateTime = DateTime.Now;
+            // Progress callbacks run on the thread pool, so a late one could draw over the final
+            // panel; the lock and the stopped stopwatch keep it off.
+            var progressLock = new object();
             
             // If console is redirected (e.g., piped to file or RDP terminal issues), use simple progress
             if (Console.IsOutputRedirected)
@@ -240,7 +243,13 @@ public static class DlcUploadCommand
                                         Border = BoxBorder.Rounded,
                                         BorderStyle = new Style(Color.Aqua)
                                     };
-                                    ctx.UpdateTarget(panel);
+                                    lock (progressLock)
+                                    {
+                                        if (stopwatch.IsRunning)
+                                        {
+                                            ctx.UpdateTarget(panel);
+                                        }
+                                    }
                                     lastUpdateTime = DateTime.Now;
                                 }
                             });
@@ -253,7 +262,10 @@ public static class DlcUploadCommand
                             );
                             
                             uploadSuccess = result;
-                            stopwatch.Stop();
+                            lock (progressLock)
+                            {
+                                stopwatch.Stop();
+                            }
                             
                             if (uploadSuccess)
                             {
@@ -280,7 +292,10 @@ public static class DlcUploadCommand
                         {
                             // The exception is shown only inside the live panel. uploadSuccess
                             // stays false, so the generic failure message below still prints.
-                            stopwatch.Stop();
+                            lock (progressLock)
+                            {
+                                stopwatch.Stop();
+                            }
                             var errorPanel = new Panel(new Markup($"[red]✗ Upload failed: {ex.Message.EscapeMarkup()}[/]"))
                             {
                                 Header = new PanelHeader("❌ Upload Failed"),

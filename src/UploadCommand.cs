@@ -250,6 +250,9 @@ public static class UploadCommand
             double currentPercentage = 0;
             double currentSpeed = 0;
             var lastUpdateTime = DateTime.Now;
+            // Progress callbacks run on the thread pool, so a late one could draw over the final
+            // panel; the lock and the stopped stopwatch keep it off.
+            var progressLock = new object();
 
             // Si la salida está redirigida (logs/CI), usar progreso simple
             if (Console.IsOutputRedirected)
@@ -354,12 +357,18 @@ public static class UploadCommand
                                         statusMessage += $"\n│ Part: [dim]{Math.Min(currentPart, totalParts)}/{totalParts}[/]";
                                     }
 
-                                    ctx.UpdateTarget(new Panel(new Markup(statusMessage))
+                                    lock (progressLock)
                                     {
-                                        Header = new PanelHeader("📤 Upload Progress", Justify.Left),
-                                        Border = BoxBorder.Rounded,
-                                        BorderStyle = new Style(Color.Aqua)
-                                    });
+                                        if (stopwatch.IsRunning)
+                                        {
+                                            ctx.UpdateTarget(new Panel(new Markup(statusMessage))
+                                            {
+                                                Header = new PanelHeader("📤 Upload Progress", Justify.Left),
+                                                Border = BoxBorder.Rounded,
+                                                BorderStyle = new Style(Color.Aqua)
+                                            });
+                                        }
+                                    }
 
                                     lastUpdateTime = now;
                                 }
@@ -389,7 +398,10 @@ public static class UploadCommand
                                     progressReporter);
                             }
 
-                            stopwatch.Stop();
+                            lock (progressLock)
+                            {
+                                stopwatch.Stop();
+                            }
 
                             if (uploadSuccess)
                             {
@@ -418,7 +430,10 @@ public static class UploadCommand
                         }
                         catch (Exception ex)
                         {
-                            stopwatch.Stop();
+                            lock (progressLock)
+                            {
+                                stopwatch.Stop();
+                            }
                             ctx.UpdateTarget(new Panel(new Markup($"[red]✗ Upload failed: {ex.Message.EscapeMarkup()}[/]"))
                             {
                                 Header = new PanelHeader("❌ Upload Failed", Justify.Left),
