@@ -90,13 +90,13 @@ public static class LoginCommand
                     // A missing subscription or plan is shown as "Free".
                     var planName = response.Result.Subscription?.Plan?.Name ?? "Free";
                     
-                    var email_escaped = response.Result.Email.EscapeMarkup();
-                    var planName_escaped = planName.EscapeMarkup();
+                    var escapedEmail = response.Result.Email.EscapeMarkup();
+                    var escapedPlanName = planName.EscapeMarkup();
                     var configPath = ConfigService.GetConfigPath().EscapeMarkup();
                     
                     AnsiConsole.MarkupLine($"[green]✓[/] Login successful!");
-                    AnsiConsole.MarkupLine($"[dim]User:[/] {email_escaped}");
-                    AnsiConsole.MarkupLine($"[dim]Plan:[/] {planName_escaped}");
+                    AnsiConsole.MarkupLine($"[dim]User:[/] {escapedEmail}");
+                    AnsiConsole.MarkupLine($"[dim]Plan:[/] {escapedPlanName}");
                     AnsiConsole.MarkupLine($"[dim]Environment:[/] {envName}");
                     AnsiConsole.MarkupLine($"[dim]Config saved to:[/] {configPath}");
                     return 0;
@@ -172,13 +172,13 @@ public static class LoginCommand
 
                 var planName = response.Result.Subscription?.Plan?.Name ?? "Free";
                 
-                var email_escaped = response.Result.Email.EscapeMarkup();
-                var planName_escaped = planName.EscapeMarkup();
+                var escapedEmail = response.Result.Email.EscapeMarkup();
+                var escapedPlanName = planName.EscapeMarkup();
                 var configPath = ConfigService.GetConfigPath().EscapeMarkup();
                 
                 AnsiConsole.MarkupLine($"[green]✓[/] Login successful!");
-                AnsiConsole.MarkupLine($"[dim]User:[/] {email_escaped}");
-                AnsiConsole.MarkupLine($"[dim]Plan:[/] {planName_escaped}");
+                AnsiConsole.MarkupLine($"[dim]User:[/] {escapedEmail}");
+                AnsiConsole.MarkupLine($"[dim]Plan:[/] {escapedPlanName}");
                 AnsiConsole.MarkupLine($"[dim]Config saved to:[/] {configPath}");
                 return 0;
             });
@@ -306,13 +306,13 @@ public static class LoginCommand
 
             var planName = loginResult.Subscription?.Plan?.Name ?? "Free";
             
-            var email_escaped = loginResult.Email.EscapeMarkup();
-            var planName_escaped = planName.EscapeMarkup();
+            var escapedEmail = loginResult.Email.EscapeMarkup();
+            var escapedPlanName = planName.EscapeMarkup();
             var configPath = ConfigService.GetConfigPath().EscapeMarkup();
             
             AnsiConsole.MarkupLine($"[green]✓[/] Login successful!");
-            AnsiConsole.MarkupLine($"[dim]User:[/] {email_escaped}");
-            AnsiConsole.MarkupLine($"[dim]Plan:[/] {planName_escaped}");
+            AnsiConsole.MarkupLine($"[dim]User:[/] {escapedEmail}");
+            AnsiConsole.MarkupLine($"[dim]Plan:[/] {escapedPlanName}");
             AnsiConsole.MarkupLine($"[dim]Environment:[/] {envName}");
             AnsiConsole.MarkupLine($"[dim]Config saved to:[/] {configPath}");
 

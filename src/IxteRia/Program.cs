@@ -1993,8 +1993,8 @@ class Program
         AnsiConsole.WriteLine();
 
         // C# switch sections share one declaration scope, so each case's locals need distinct
-        // names (hence environments and environments2). Reusing a name from another case will not
-        // compile.
+        // names (hence environments and assignableEnvironments). Reusing a name from another case
+        // will not compile.
         switch (action)
         {
             case "📋 List Environments":
@@ -2074,7 +2074,7 @@ class Program
 
             case "🔗 Assign Build to Environment":
                 // Load environments
-                List<Models.EnvironmentResponse>? environments2 = null;
+                List<Models.EnvironmentResponse>? assignableEnvironments = null;
                 await AnsiConsole.Status()
                     .Spinner(Spinner.Known.Dots)
                     .StartAsync("[yellow]Loading environments...[/]", async ctx =>
@@ -2082,11 +2082,11 @@ class Program
                         var envResult = await apiClient.GetEnvironmentsAsync(appId);
                         if (envResult.IsSuccess && envResult.Result != null)
                         {
-                            environments2 = envResult.Result;
+                            assignableEnvironments = envResult.Result;
                         }
                     });
 
-                if (environments2 == null || environments2.Count == 0)
+                if (assignableEnvironments == null || assignableEnvironments.Count == 0)
                 {
                     AnsiConsole.MarkupLine("[yellow]⚠[/] No environments found.");
                     return;
@@ -2094,7 +2094,7 @@ class Program
 
                 var envAssignChoices = new List<string>();
                 var envAssignLookup = new Dictionary<string, long>();
-                foreach (var env in environments2)
+                foreach (var env in assignableEnvironments)
                 {
                     // Shows each environment's current build so the user can see what an
                     // assignment will replace.
