@@ -32,8 +32,7 @@ public static class DlcUploadCommand
            var (isValid, errorMessage) = FileHelper.ValidateFile(filePath);
            if (!isValid)
            {
-               var escapedError = $"[red]✗[/] {errorMessage?.EscapeMarkup()}";
-               AnsiConsole.MarkupLine(escapedError);
+               AnsiConsole.MarkupLine($"[red]✗[/] {errorMessage?.EscapeMarkup()}");
                return 1;
            }
 
@@ -179,14 +178,12 @@ public static class DlcUploadCommand
                         currentSpeed = p.speed;
                     });
                     
-                    var result = await apiClient.UploadToPresignedUrlAsync(
+                    uploadSuccess = await apiClient.UploadToPresignedUrlAsync(
                         startResponse.UploadUrl,
                         filePath,
                         progress,
                         CancellationToken.None
                     );
-                    
-                    uploadSuccess = result;
                     stopwatch.Stop();
                     
                     if (uploadSuccess)
@@ -254,14 +251,12 @@ public static class DlcUploadCommand
                                 }
                             });
 
-                            var result = await apiClient.UploadToPresignedUrlAsync(
+                            uploadSuccess = await apiClient.UploadToPresignedUrlAsync(
                                 startResponse.UploadUrl,
                                 filePath,
                                 progress,
                                 CancellationToken.None
                             );
-                            
-                            uploadSuccess = result;
                             lock (progressLock)
                             {
                                 stopwatch.Stop();

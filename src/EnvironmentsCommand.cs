@@ -221,9 +221,8 @@ public static class EnvironmentsCommand
 
             // Confirmation prompt
             AnsiConsole.WriteLine();
-            // The placeholders are filled with Replace, not string.Format. The ids are numbers, so
-            // they need no markup escaping.
-            AnsiConsole.MarkupLine("[yellow]⚠  IMPORTANT:[/] This action will set Build [cyan]#{0}[/] as the active build for Environment [cyan]#{1}[/].".Replace("{0}", buildId.ToString()).Replace("{1}", environmentId.ToString()));
+            // The ids are numbers, so they need no markup escaping.
+            AnsiConsole.MarkupLine($"[yellow]⚠  IMPORTANT:[/] This action will set Build [cyan]#{buildId}[/] as the active build for Environment [cyan]#{environmentId}[/].");
             AnsiConsole.MarkupLine("[dim]Users will receive this build as their next update.[/]");
             AnsiConsole.WriteLine();
 

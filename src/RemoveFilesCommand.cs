@@ -218,8 +218,7 @@ public static class RemoveFilesCommand
 
                 // The exit code then reflects the build's final state, not just whether creation
                 // was accepted.
-                var watchResult = await StatusCommand.ExecuteAsync(newBuildId, watch: true, jsonOutput: false);
-                return watchResult;
+                return await StatusCommand.ExecuteAsync(newBuildId, watch: true, jsonOutput: false);
             }
 
             return 0;

@@ -103,8 +103,7 @@ public static class RetryCommand
 
                 // The original build ID is watched, since a retry reuses the same build instead of
                 // creating a new one.
-                var watchResult = await StatusCommand.ExecuteAsync(appBuildId, watch: true, jsonOutput: false);
-                return watchResult;
+                return await StatusCommand.ExecuteAsync(appBuildId, watch: true, jsonOutput: false);
             }
 
             return 0;

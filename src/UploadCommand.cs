@@ -284,9 +284,8 @@ public static class UploadCommand
                     }
                     else
                     {
-                        var targetUploadUrl = startResponse.UploadUrl;
                         uploadSuccess = await apiClient.UploadToPresignedUrlAsync(
-                            targetUploadUrl,
+                            startResponse.UploadUrl,
                             filePath,
                             progressReporter);
                     }
@@ -390,10 +389,8 @@ public static class UploadCommand
                             }
                             else
                             {
-                                var targetUploadUrl = startResponse.UploadUrl;
-
                                 uploadSuccess = await apiClient.UploadToPresignedUrlAsync(
-                                    targetUploadUrl,
+                                    startResponse.UploadUrl,
                                     filePath,
                                     progressReporter);
                             }
